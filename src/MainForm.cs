@@ -387,9 +387,11 @@ public sealed class MainForm : Form
                 UseShellExecute = true,
                 Verb = "runas"
             };
-            psi.ArgumentList.Add("--mft");
-            if (target != null)
-                psi.ArgumentList.Add(target);
+            // Quoted so a path with spaces stays one argument; trailing backslashes are doubled so
+            // they do not escape the closing quote (a drive root such as C:\).
+            psi.Arguments = target == null
+                ? "--mft"
+                : "--mft \"" + System.Text.RegularExpressions.Regex.Replace(target, @"(\\+)$", "$1$1") + "\"";
             // Exits only when a process was started; if the elevation prompt is refused,
             // Process.Start throws and the catch reports that administrator rights are needed.
             if (Process.Start(psi) != null)
