@@ -5,8 +5,10 @@ namespace Security.Tests;
 
 /// <summary>
 /// Runs on the NTFS volume that tests/run makes and mounts: NTFS_TEST_IMAGE is its image,
-/// NTFS_TEST_FOLDER its mount, holding a-owned.txt (owner in $Secure:$SDS) and file01..11.txt
-/// (resident descriptor), each created 1999-01-02 03:04:05 and modified 2001-02-03 04:05:06 UTC.
+/// NTFS_TEST_FOLDER a folder on its mount, holding a-owned.txt (owner in $Secure:$SDS) and
+/// file01..11.txt (resident descriptor), each created 1999-01-02 03:04:05 and modified
+/// 2001-02-03 04:05:06 UTC; the folder filler beside it holds late300, whose record lies in a later
+/// run of the fragmented $MFT.
 /// </summary>
 public sealed class MftTests : IDisposable
 {
@@ -48,6 +50,19 @@ public sealed class MftTests : IDisposable
         Assert.All(_window.Column("Created"), c => Assert.Equal(Local(new DateTime(1999, 1, 2, 3, 4, 5, DateTimeKind.Utc)), c));
         Assert.All(_window.Column("Modified"), c => Assert.Equal(Local(new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc)), c));
         Assert.Equal(new[] { User1000 }.Concat(Enumerable.Repeat(Administrators, 9)), _window.Column("CreatedBy"));
+    }
+
+    [Fact]
+    public void ARecordInALaterFragmentOfTheMftIsRead()
+    {
+        string late = Path.Combine(Path.GetDirectoryName(Folder), "filler", "late300");
+        _window.Call("LoadFile", late);
+
+        _window.Click("_btnMft");
+
+        Assert.False(_window.Status.Visible, _window.Status.Text);
+        Assert.Equal(new[] { Inode(late) }, _window.Column("Mft"));
+        Assert.Equal(new[] { Administrators }, _window.Column("CreatedBy"));
     }
 
     [Fact]
