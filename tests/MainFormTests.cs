@@ -84,26 +84,24 @@ public sealed class MainFormTests : IDisposable
         Assert.False(_window.Question.Visible);
     }
 
-    private string MakeDocument(string name, string creator, string editor)
+    private void MakeDocument(string name, string creator, string editor)
     {
-        string path = Path.Combine(_folder, name);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        using var zip = ZipFile.Open(Path.Combine(_folder, name), ZipArchiveMode.Create);
         using var writer = new StreamWriter(zip.CreateEntry("docProps/core.xml").Open());
         writer.Write("<cp:coreProperties xmlns:cp=\"http://schemas.openxmlformats.org/package/2006/metadata/core-properties\""
             + " xmlns:dc=\"http://purl.org/dc/elements/1.1/\">"
             + (creator == null ? "" : $"<dc:creator>{creator}</dc:creator>")
             + (editor == null ? "" : $"<cp:lastModifiedBy>{editor}</cp:lastModifiedBy>")
             + "</cp:coreProperties>");
-        return path;
     }
 
     [Fact]
     public void OfficeAuthorsOverrideOtherValuesUnlessBlank()
     {
         // Owner and shell give nothing here ("—"), so the rows show what core.xml adds to that.
-        string both = MakeDocument("both.docx", "Анна", "Bob");
-        string blankCreator = MakeDocument("blank.xlsx", "  ", "Bob");
-        string creatorOnly = MakeDocument("creator.pptx", "Анна", null);
+        MakeDocument("both.docx", "Анна", "Bob");
+        MakeDocument("blank.xlsx", "  ", "Bob");
+        MakeDocument("creator.pptx", "Анна", null);
 
         _window.Call("LoadFolder", _folder);
 
