@@ -98,7 +98,8 @@ public sealed class MftTests : IDisposable
     [Fact]
     public void ADamagedRecordShowsWhatIsWrong()
     {
-        // The copy's $MFT is contiguous from its first cluster, with records of 1024 bytes.
+        // These files were written first, so their records (1024 bytes each) lie in the first run of
+        // the copy's $MFT, which starts at its first cluster.
         string copy = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         File.Copy(Image, copy);
         Environment.SetEnvironmentVariable("NTFS_VOLUME", copy);
