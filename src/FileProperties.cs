@@ -59,7 +59,7 @@ internal sealed class FileProperties
     {
         createdBy = "";
         modifiedBy = "";
-        var ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+        var ext = Path.GetExtension(path).ToLowerInvariant();
         // Only the zip-based Office formats carry docProps/core.xml; older binary formats fall
         // back to owner and shell values.
         if (ext != ".docx" && ext != ".xlsx" && ext != ".pptx") return false;
@@ -121,12 +121,12 @@ internal sealed class FileProperties
             dynamic shell = Activator.CreateInstance(shellType);
             if (shell is null) return "—";
 
-            var dir = System.IO.Path.GetDirectoryName(path);
+            var dir = Path.GetDirectoryName(path);
             if (string.IsNullOrEmpty(dir)) return "—";
 
             dynamic ns = shell.NameSpace(dir);
             if (ns is null) return "—";
-            dynamic item = ns.ParseName(System.IO.Path.GetFileName(path));
+            dynamic item = ns.ParseName(Path.GetFileName(path));
             if (item is null) return "—";
 
             // Columns are scanned by header text, not fixed index, because the index of a property
