@@ -89,7 +89,7 @@ internal sealed class FileProperties
         try
         {
             var info = new FileInfo(path);
-            if (FileSystemAclExtensions.GetAccessControl(info).GetOwner(typeof(SecurityIdentifier)) is SecurityIdentifier sid)
+            if (info.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) is SecurityIdentifier sid)
                 return sid.Translate(typeof(NTAccount)).Value;
         }
         catch
