@@ -66,12 +66,12 @@ internal sealed class FileProperties
 
         try
         {
-            using var z = ZipFile.OpenRead(path);
-            var e = z.GetEntry("docProps/core.xml");
-            if (e is null) return false;
+            using var zip = ZipFile.OpenRead(path);
+            var entry = zip.GetEntry("docProps/core.xml");
+            if (entry is null) return false;
 
-            using var s = e.Open();
-            var doc = XDocument.Load(s);
+            using var stream = entry.Open();
+            var doc = XDocument.Load(stream);
             // Matched by local name so the dc and cp namespace prefixes need not be declared; a
             // missing element gives an empty string.
             createdBy = Clean(doc.Descendants().FirstOrDefault(x => x.Name.LocalName == "creator")?.Value);
@@ -134,11 +134,11 @@ internal sealed class FileProperties
             // accepts wins, and a blank value there returns "—" without trying later columns.
             for (int i = 0; i < 320; i++)
             {
-                string nm;
+                string header;
                 // GetDetailsOf with a null item returns the column header; a column that throws is
                 // skipped rather than ending the search.
-                try { nm = Convert.ToString(ns.GetDetailsOf(null, i)); } catch { continue; }
-                if (string.IsNullOrWhiteSpace(nm) || !matchesColumn(nm)) continue;
+                try { header = Convert.ToString(ns.GetDetailsOf(null, i)); } catch { continue; }
+                if (string.IsNullOrWhiteSpace(header) || !matchesColumn(header)) continue;
 
                 var value = Convert.ToString(ns.GetDetailsOf(item, i));
                 return string.IsNullOrWhiteSpace(value) ? "—" : value;
